@@ -35,6 +35,12 @@ internal sealed class LauncherWindow
     private const int PlayButton = 100;
     private const int RetryButton = 101;
 
+    private const uint TdfEnableHyperlinks = 0x0001;
+    private const uint TdfAllowDialogCancellation = 0x0008;
+    private const uint TdfShowMarqueeProgressBar = 0x0400;
+    private const uint TdfCallbackTimer = 0x0800;
+    private const uint TdcbfCloseButton = 0x0020;
+
     private readonly LauncherSettings _settings;
     private readonly Installer _installer;
     private readonly LauncherFlow _flow;
@@ -66,6 +72,48 @@ internal sealed class LauncherWindow
     }
 
     private LauncherLog Log => _log;
+
+    // Opens the window and runs it until it's closed, which cancels the work. 0 when the game
+    // was started, else 1.
+    public unsafe int Run()
+    {
+        var self = GCHandle.Alloc(this);
+        try
+        {
+            var buttons = stackalloc Native.TaskDialogButton[2];
+            buttons[0] = new Native.TaskDialogButton { Id = PlayButton, Text = Text("Play") };
+            buttons[1] = new Native.TaskDialogButton { Id = RetryButton, Text = Text("Retry") };
+            var config = new Native.TaskDialogConfig
+            {
+                Size = (uint)sizeof(Native.TaskDialogConfig),
+                Flags = TdfEnableHyperlinks | TdfAllowDialogCancellation | TdfShowMarqueeProgressBar | TdfCallbackTimer,
+                CommonButtons = TdcbfCloseButton,
+                WindowTitle = Text("FRONTIER"),
+                Content = Text(_text),
+                ButtonCount = 2,
+                Buttons = buttons,
+                DefaultButton = PlayButton,
+                Callback = &Callback,
+                CallbackData = GCHandle.ToIntPtr(self),
+            };
+            int result = Native.TaskDialogIndirect(&config, null, null, null);
+            if (result < 0)
+            {
+                _log.Write($"The window couldn't be opened (0x{result:X8}).");
+            }
+            return _started ? 0 : 1;
+        }
+        finally
+        {
+            _cancel.Cancel();
+            self.Free();
+            foreach (var pointer in _strings)
+            {
+                Marshal.FreeHGlobal(pointer);
+            }
+            _strings.Clear();
+        }
+    }
 
     // The window keeps a pointer, so the text has to live in memory it allocated itself and
     // kept for as long as the window exists, which is the whole run.
@@ -169,7 +217,7 @@ internal sealed class LauncherWindow
                 Outcome.Unreachable => ProgressPaused,
                 _ => ProgressError,
             };
-            Set(result.Message, fraction: 1, state,
+            Set(result.Describe(page => $"<a href=\"{page.AbsoluteUri}\">{page.AbsoluteUri}</a>"), fraction: 1, state,
                 canPlay: result.Playable is not null,
                 canRetry: result.Outcome != Outcome.Ready,
                 playable: result.Playable);
@@ -510,6 +558,15 @@ internal sealed class InstallRecord
     public string Server { get; set; } = "";
     public List<string> GameArgs { get; set; }
     public DateTimeOffset Installed { get; set; }
+}
+
+// The JSON of the manifest, the install record and launcher.json, with camelCase names.
+[System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNamingPolicy = System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase)]
+[System.Text.Json.Serialization.JsonSerializable(typeof(ManifestJson))]
+[System.Text.Json.Serialization.JsonSerializable(typeof(InstallRecord))]
+[System.Text.Json.Serialization.JsonSerializable(typeof(LauncherJsonFile))]
+internal sealed partial class ManifestJsonContext : System.Text.Json.Serialization.JsonSerializerContext
+{
 }
 
 // Settings read from a file beside the launcher.

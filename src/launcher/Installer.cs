@@ -12,6 +12,20 @@ using System.Threading.Tasks;
 
 namespace Frontier.Launcher;
 
+/// <summary>Which step of an install a progress report is about.</summary>
+internal enum InstallStage
+{
+    Checking,
+    Downloading,
+    Unpacking,
+}
+
+/// <summary>How far an install has got: <c>Done</c> of <c>Total</c> bytes of the current stage.</summary>
+internal readonly record struct InstallProgress(InstallStage Stage, long Done, long Total);
+
+/// <summary>An install that can't go on; its message is what the player is shown.</summary>
+internal sealed class InstallException(string message, Exception? inner = null) : Exception(message, inner);
+
 /// <summary>
 /// Installs a client build and switches to it.
 /// </summary>

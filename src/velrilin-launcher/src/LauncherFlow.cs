@@ -10,6 +10,14 @@ namespace Frontier.Launcher;
 /// </summary>
 internal readonly record struct LauncherStatus(string Text, double? Fraction);
 
+/// <summary>How a run ended: the game is up to date, the server couldn't be reached, or something can't be used.</summary>
+internal enum Outcome
+{
+    Ready,
+    Unreachable,
+    Failed,
+}
+
 /// <summary>
 /// What one run of the launcher came to. The frontend turns this into a picture and a start; this just says what happened.
 /// </summary>
@@ -21,6 +29,12 @@ internal sealed record FlowResult(Outcome Outcome, InstallRecord? Playable, stri
     /// </summary>
     public bool NewerLauncher { get; init; }
     public Uri? Page { get; init; }
+
+    /// <summary>The message, then the page written by <paramref name="link"/>: where to get the newer launcher, or the server's
+    /// page.</summary>
+    public string Describe(Func<Uri, string> link) => Page is null
+        ? Message ?? ""
+        : $"{Message} {(NewerLauncher ? "Get the newer launcher from" : "The server's page is")} {link(Page)}.";
 }
 
 /// <summary>
@@ -33,6 +47,73 @@ internal sealed class LauncherFlow(LauncherSettings settings, Installer installe
     /// How long to wait for the server to name the current version. Asking what's current is small, so fifteen seconds is plenty.
     /// </summary>
     public static readonly TimeSpan ManifestTimeout = TimeSpan.FromSeconds(15);
+
+    /// <summary>This launcher's own number, compared with the manifest's <c>launcher.version</c>.</summary>
+    public const int LauncherVersion = 1;
+
+    /// <summary>One run: asks the server what's current, installs it, and says what there is to play.</summary>
+    public async Task<FlowResult> Run(IProgress<LauncherStatus> status, CancellationToken cancel)
+    {
+        if (settings.ManifestUrl is not { } manifestUrl)
+            return Fallback(Outcome.Failed, settings.Problem!, installer.Current(), null);
+
+        status.Report(new($"Asking {settings.HostName} ...", null));
+        log($"Asking {manifestUrl} what's current.");
+        string text;
+        using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel))
+        {
+            timeout.CancelAfter(ManifestTimeout);
+            try
+            {
+                text = await http.GetStringAsync(manifestUrl, timeout.Token).ConfigureAwait(false);
+            }
+            catch (HttpRequestException e)
+            {
+                log($"{manifestUrl} failed: {e.Message}");
+                return Unreachable($"{settings.HostName} can't be reached: {Plain(e)}.", installer.Current());
+            }
+            catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
+            {
+                log($"{manifestUrl} didn't answer in {ManifestTimeout.TotalSeconds:0} seconds.");
+                return Unreachable($"{settings.HostName} didn't answer in time.", installer.Current());
+            }
+        }
+
+        Manifest manifest;
+        try
+        {
+            manifest = Manifest.Parse(text, manifestUrl);
+        }
+        catch (ManifestException e)
+        {
+            log($"{manifestUrl} can't be used: {e.Message}");
+            return Fallback(Outcome.Failed, e.Message, installer.Current(), settings.PageUrl) with { NewerLauncher = e.NeedsNewerLauncher };
+        }
+        log($"{manifestUrl} names {manifest.Version} (build {manifest.Build}) on {manifest.Server}.");
+
+        Uri? page = manifest.Page is { Length: > 0 } && Uri.TryCreate(manifestUrl, manifest.Page, out var named) && named.Scheme is "https" or "http" ? named : settings.PageUrl;
+        if (Manifest.ClientKeyFor(architecture) is not { } key || !manifest.Clients.TryGetValue(key, out var client))
+            return Fallback(Outcome.Failed, $"There's no build of {manifest.Version} for this computer ({architecture}).", installer.Current(), page);
+
+        InstallRecord record;
+        try
+        {
+            record = await installer.Ensure(manifest.Version, manifest.Build!, client, manifest.Server, manifest.GameArgs,
+                new Reporter(p => status.Report(Describe(manifest.Version, p))), cancel).ConfigureAwait(false);
+        }
+        catch (InstallException e)
+        {
+            log($"{manifest.Version} wasn't installed: {e.Message}");
+            return Fallback(Outcome.Failed, e.Message, installer.Current(), page);
+        }
+
+        bool newer = manifest.LauncherVersion > LauncherVersion;
+        return new(Outcome.Ready, record, $"FRONTIER {record.Version} is ready to play on {record.Server}.")
+        {
+            NewerLauncher = newer,
+            Page = newer ? page : null,
+        };
+    }
 
     /// <summary>Either the installed game or nothing, with the server named rather than "the server". The server's page rides
     /// along.</summary>
