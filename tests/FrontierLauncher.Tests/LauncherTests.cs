@@ -126,7 +126,7 @@ public class LauncherTests
         Assert.Null(result.Playable);
         Assert.StartsWith(expected, result.Message);
         Assert.False(Directory.Exists(Path.Combine(launcher.Game, "V1")));
-        Assert.False(File.Exists(Path.Combine(launcher.Folder, "FRONTIER.exe")));
+        Assert.False(File.Exists(Path.Combine(launcher.Game, "FRONTIER.exe")));
     }
 
     [Theory]

@@ -36,7 +36,6 @@ public class StalledDownloadTests
     }
 }
 
-[Collection("Console")]
 public class ProgramTests
 {
     [Fact]
