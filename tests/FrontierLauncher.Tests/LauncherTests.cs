@@ -10,8 +10,10 @@ public class LauncherTests
     [InlineData("", null, "c.test", "d.test", "https://c.test/manifest.json")]
     [InlineData("", null, null, " d.test ", "https://d.test/manifest.json")]
     [InlineData("", null, null, "", null)]
+    [InlineData("--manifest=https://a.test/m.json", null, null, null, "https://a.test/m.json")]
+    [InlineData("", null, null, null, null)]
     [InlineData("--manifest=ftp://a.test/m.json", null, null, "d.test", null)]
-    public void Settings_FindTheServerInOrder(string arg, string? fileManifest, string? fileHost, string fileUrl, string? expected)
+    public void Settings_FindTheServerInOrder(string arg, string? fileManifest, string? fileHost, string? fileUrl, string? expected)
     {
         string folder = Directory.CreateTempSubdirectory("frontier-test-").FullName;
         if (fileManifest is not null || fileHost is not null)

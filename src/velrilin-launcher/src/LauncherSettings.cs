@@ -40,7 +40,7 @@ internal sealed record LauncherSettings(Uri? ManifestUrl, string InstallRoot, st
         }
 
         var source = located?.Host is { Length: > 0 } located8 ? located8 : fileUrl;
-        var host = source!.Trim();
+        var host = source?.Trim() ?? "";
         Uri? link = null;
 
         var detection = kv.GetValueOrDefault("manifest") ?? located?.Manifest;
