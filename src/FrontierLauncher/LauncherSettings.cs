@@ -11,69 +11,69 @@ internal sealed record LauncherSettings(Uri? ManifestUrl, string InstallRoot, st
 {
     /// <summary>
     /// Builds the settings. The manifest address comes from a <c>--manifest=</c> argument, else from the <c>manifest</c> in a
-    /// <c>launcher.json</c> beside the program, else from a host name (the file's <c>host</c>, else <paramref name="fileUrl"/>).
+    /// <c>launcher.json</c> beside the program, else from a host name (the file's <c>host</c>, else <paramref name="downloadHost"/>).
     /// When none of them gives a usable address, <see cref="Problem"/> says why.
     /// </summary>
-    public static LauncherSettings From(string[] args, string? fileUrl, string location, string localApp)
+    public static LauncherSettings From(string[] args, string? downloadHost, string programFolder, string localAppData)
     {
-        IReadOnlyDictionary<string, string> kv = args
-            .Select(kv => kv.TrimStart('-').Split('=', 2))
-            .GroupBy(kw => kw[0], StringComparer.OrdinalIgnoreCase)
+        IReadOnlyDictionary<string, string> switches = args
+            .Select(arg => arg.TrimStart('-').Split('=', 2))
+            .GroupBy(pair => pair[0], StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
-                kx => kx.Key,
-                ky => ky.Last().Length > 1 ? ky.Last()[1] : "true",
+                group => group.Key,
+                group => group.Last().Length > 1 ? group.Last()[1] : "true",
                 StringComparer.OrdinalIgnoreCase);
 
-        LauncherJsonFile? located = null;
-        string? call = null;
-        string selfLocation = Path.Combine(location, "launcher.json");
-        if (File.Exists(selfLocation))
+        LauncherJsonFile? file = null;
+        string? problem = null;
+        string filePath = Path.Combine(programFolder, "launcher.json");
+        if (File.Exists(filePath))
         {
             try
             {
-                located = JsonSerializer.Deserialize(File.ReadAllText(selfLocation), ManifestJsonContext.Default.LauncherJsonFile);
+                file = JsonSerializer.Deserialize(File.ReadAllText(filePath), ManifestJsonContext.Default.LauncherJsonFile);
             }
             catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
             {
-                call = $"launcher.json beside the launcher can't be read ({e.Message}).";
+                problem = $"launcher.json beside the launcher can't be read ({e.Message}).";
             }
         }
 
-        var source = located?.Host is { Length: > 0 } located8 ? located8 : fileUrl;
+        var source = file?.Host is { Length: > 0 } fileHost ? fileHost : downloadHost;
         var host = source?.Trim() ?? "";
-        Uri? link = null;
+        Uri? manifestUrl = null;
 
-        var detection = kv.GetValueOrDefault("manifest") ?? located?.Manifest;
-        if (detection is { Length: > 0 })
+        var manifest = switches.GetValueOrDefault("manifest") ?? file?.Manifest;
+        if (manifest is { Length: > 0 })
         {
-            if (!Uri.TryCreate(detection, UriKind.Absolute, out link) || link.Scheme is not ("https" or "http"))
+            if (!Uri.TryCreate(manifest, UriKind.Absolute, out manifestUrl) || manifestUrl.Scheme is not ("https" or "http"))
             {
-                call = $"'{detection}' isn't a web address for the manifest.";
-                link = null;
+                problem = $"'{manifest}' isn't a web address for the manifest.";
+                manifestUrl = null;
             }
         }
         else if (host.Length > 0)
         {
-            if (!Uri.TryCreate("https://" + host + "/manifest.json", UriKind.Absolute, out link))
+            if (!Uri.TryCreate("https://" + host + "/manifest.json", UriKind.Absolute, out manifestUrl))
             {
-                call = $"'{host}' isn't a server name.";
-                link = null;
+                problem = $"'{host}' isn't a server name.";
+                manifestUrl = null;
             }
         }
         else
         {
-            call ??= "This launcher doesn't know its server. Get it again from the download page, or put a launcher.json naming the server beside it.";
+            problem ??= "This launcher doesn't know its server. Get it again from the download page, or put a launcher.json naming the server beside it.";
         }
 
-        string installRoot = kv.GetValueOrDefault("install-dir") is { Length: > 0 } @value
-            ? Path.GetFullPath(@value)
-            : Path.Combine(localApp, "FRONTIER", "game");
+        string installRoot = switches.GetValueOrDefault("install-dir") is { Length: > 0 } folder
+            ? Path.GetFullPath(folder)
+            : Path.Combine(localAppData, "FRONTIER", "game");
         string logPath = Path.Combine(
             Path.GetDirectoryName(installRoot) ?? installRoot, "launcher.log");
 
-        return new(link, installRoot, logPath, kv.ContainsKey("no-start"), kv.ContainsKey("no-window"))
+        return new(manifestUrl, installRoot, logPath, switches.ContainsKey("no-start"), switches.ContainsKey("no-window"))
         {
-            Problem = link is null ? call : null
+            Problem = manifestUrl is null ? problem : null
         };
     }
 

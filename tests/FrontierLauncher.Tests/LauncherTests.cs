@@ -13,7 +13,7 @@ public class LauncherTests
     [InlineData("--manifest=https://a.test/m.json", null, null, null, "https://a.test/m.json")]
     [InlineData("", null, null, null, null)]
     [InlineData("--manifest=ftp://a.test/m.json", null, null, "d.test", null)]
-    public void Settings_FindTheServerInOrder(string arg, string? fileManifest, string? fileHost, string? fileUrl, string? expected)
+    public void Settings_FindTheServerInOrder(string arg, string? fileManifest, string? fileHost, string? downloadHost, string? expected)
     {
         string folder = Directory.CreateTempSubdirectory("frontier-test-").FullName;
         if (fileManifest is not null || fileHost is not null)
@@ -22,7 +22,7 @@ public class LauncherTests
                 System.Text.Json.JsonSerializer.Serialize(new { manifest = fileManifest, host = fileHost }));
         }
 
-        var settings = LauncherSettings.From([arg, "--no-start"], fileUrl, folder, folder);
+        var settings = LauncherSettings.From([arg, "--no-start"], downloadHost, folder, folder);
 
         Assert.Equal(expected, settings.ManifestUrl?.AbsoluteUri);
         Assert.Equal(expected is null, settings.Problem is not null);
