@@ -71,8 +71,6 @@ internal sealed class LauncherWindow
         _cancel = new CancellationTokenSource();
     }
 
-    private LauncherLog Log => _log;
-
     // Opens the window and runs it until it's closed, which cancels the work. 0 when the game
     // was started, else 1.
     public unsafe int Run()
@@ -135,7 +133,7 @@ internal sealed class LauncherWindow
         }
         catch (Exception ex)
         {
-            self.Log.Write($"The window went wrong: {ex}");
+            self._log.Write($"The window went wrong: {ex}");
             return 0;
         }
     }
@@ -228,8 +226,7 @@ internal sealed class LauncherWindow
     {
         // A new run while one is still going would start a second download over the first;
         // Retry is disabled mid-run, so this only matters for a click that raced past that.
-        var running = _work;
-        if (running is { IsCompleted: false })
+        if (_work is { IsCompleted: false })
         {
             return 1;
         }
@@ -485,13 +482,7 @@ internal sealed partial record Manifest
 }
 
 // One computer's copy of the game, as the server's manifest describes it.
-internal sealed record ClientDownload(Uri url, long size, string sha256, long? unpacked)
-{
-    public Uri Url { get; } = url;
-    public long Size { get; } = size;
-    public string Sha256 { get; } = sha256;
-    public long? Unpacked { get; } = unpacked;
-}
+internal sealed record ClientDownload(Uri Url, long Size, string Sha256, long? Unpacked);
 
 // A manifest this launcher can't act on.
 internal sealed class ManifestException : Exception

@@ -17,7 +17,7 @@ internal static class GameStarter
             UseShellExecute = false,
         };
 
-        foreach (string argument in Manifest.ArgsFor(record.GameArgs ?? Manifest.DefaultGameArgs.ToList(), record.Server))
+        foreach (string argument in Manifest.ArgsFor(record.GameArgs ?? Manifest.DefaultGameArgs, record.Server))
             start.ArgumentList.Add(argument);
         return start;
     }

@@ -128,7 +128,7 @@ internal sealed class LauncherFlow(LauncherSettings settings, Installer installe
             {
                 Page = page
             }
-            : new(outcome == default ? Outcome.Unreachable : outcome, playable,
+            : new(outcome == Outcome.Ready ? Outcome.Unreachable : outcome, playable,
                 because + $" You can play the installed {playable.Version}; if the server has moved on to a newer version, it may not let you in.")
             {
                 Page = page
@@ -138,7 +138,7 @@ internal sealed class LauncherFlow(LauncherSettings settings, Installer installe
     /// it; while checking or unpacking, just which step. The fraction is there whenever the total is known.</summary>
     private static LauncherStatus Describe(string version, InstallProgress progress)
     {
-        var fraction = progress.Total <= 0 ? (double?)null : (double)progress.Done / progress.Total;
+        double? fraction = progress.Total <= 0 ? null : (double)progress.Done / progress.Total;
         string text = progress.Stage switch
         {
             InstallStage.Downloading => string.Create(CultureInfo.InvariantCulture, $"Downloading {version}: {progress.Done / 1048576.0:0} of {progress.Total / 1048576.0:0} MB."),
